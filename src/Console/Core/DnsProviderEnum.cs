@@ -1,0 +1,6 @@
+namespace DnsClient.Console.Core;
+
+public enum DnsProviderEnum
+{
+    Namecheap = 0
+}

@@ -1,0 +1,8 @@
+namespace DnsClient.Console.Core;
+
+public enum SessionStateEnum
+{
+    Active = 0,
+    Expired = 1,
+    Ended = 2
+}
