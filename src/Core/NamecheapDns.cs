@@ -55,7 +55,7 @@ public static class NamecheapDns
         var dot = domain.IndexOf('.');
         if (dot <= 0 || dot == domain.Length - 1)
         {
-            throw new CliException(CliExit.Usage, $"domaine invalide : {domain} (attendu ex. example.com).");
+            throw new CliException(ExitCodes.UsageError, $"domaine invalide : {domain} (attendu ex. example.com).");
         }
 
         return (domain[..dot], domain[(dot + 1)..]);
@@ -71,13 +71,13 @@ public static class NamecheapDns
     {
         if (string.IsNullOrWhiteSpace(credential.ApiUser) || string.IsNullOrWhiteSpace(credential.ApiKey))
         {
-            throw new CliException(CliExit.Usage,
+            throw new CliException(ExitCodes.UsageError,
                 "identifiants namecheap incomplets (api-user / api-key) — re-déclarer le compte (`dns-client account add`).");
         }
 
         if (string.IsNullOrWhiteSpace(account.ClientIp))
         {
-            throw new CliException(CliExit.Usage,
+            throw new CliException(ExitCodes.UsageError,
                 "client-ip absent de la déclaration du compte — re-déclarer le compte avec --client-ip (ip IPv4 whitelistée chez namecheap).");
         }
 
@@ -148,7 +148,7 @@ public static class NamecheapDns
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)
             || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
         {
-            throw new CliException(CliExit.Usage, $"endpoint invalide : {url}");
+            throw new CliException(ExitCodes.UsageError, $"endpoint invalide : {url}");
         }
 
         using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
@@ -182,7 +182,7 @@ public static class NamecheapDns
         }
         catch (HttpRequestException e)
         {
-            throw new CliException(CliExit.Network, $"erreur de connexion http ({uri.Host}) : {e.Message}");
+            throw new CliException(ExitCodes.ConnectionError, $"erreur de connexion http ({uri.Host}) : {e.Message}");
         }
     }
 

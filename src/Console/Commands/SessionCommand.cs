@@ -39,7 +39,7 @@ public static class SessionCommand
         {
             throw new CliException(ExitCodes.UsageError, "usage : session start [<id>]");
         }
-        var session = store.Create(args.Count == 1 ? args[0] : null, explicitId: true);
+        var session = store.Create(args.Count == 1 ? args[0] : null, explicitStart: true);
         Terminal.Out(session.Id);
         Terminal.Diagnostic("session démarrée : " + session.Id);
         return ExitCodes.Success;

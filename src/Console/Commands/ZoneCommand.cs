@@ -63,7 +63,7 @@ public static class ZoneCommand
         var resolved = catalog.TryResolveAccount(account);
         if (resolved is null)
         {
-            var declared = catalog.AllAccounts().Select(entry => entry.LocalNamespace.Qualify(entry.Name)).ToList();
+            var declared = catalog.AllAccounts().Select(entry => entry.Namespace.Qualify(entry.Name)).ToList();
             var detail = declared.Count == 0
                 ? "aucun compte déclaré — déclarer d'abord avec `dns-client account add`"
                 : "comptes déclarés : " + string.Join(", ", declared);
@@ -119,7 +119,7 @@ public static class ZoneCommand
         if (json)
         {
             var flat = catalog.AllZones()
-                .ToDictionary(entry => entry.LocalNamespace.Qualify(entry.Name), entry => entry.Zone, StringComparer.Ordinal);
+                .ToDictionary(entry => entry.Namespace.Qualify(entry.Name), entry => entry.Zone, StringComparer.Ordinal);
             Terminal.Out(JsonSerializer.Serialize(flat, JsonDefaults.Output));
             return ExitCodes.Success;
         }

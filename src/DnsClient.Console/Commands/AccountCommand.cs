@@ -15,7 +15,7 @@ public static class AccountCommand
     public static int Run(IReadOnlyList<string> args, ConfigCatalog catalog, string? sessionId)
     {
         if (args.Count == 0)
-            throw new CliException(ExitCode.InvalidInput,
+            throw new CliException(ExitCodes.UsageError,
                 "sous-commande account manquante (add, remove, list, domains).");
 
         var subcommand = args[0];
@@ -29,7 +29,7 @@ public static class AccountCommand
             "remove" => Remove(catalog, rest),
             "list" => List(catalog, rest.Contains("--json")),
             "domains" => Domains(catalog, sessionId, rest),
-            _ => throw new CliException(ExitCode.InvalidInput, "sous-commande account inconnue : " + subcommand),
+            _ => throw new CliException(ExitCodes.UsageError, "sous-commande account inconnue : " + subcommand),
         };
     }
 
@@ -59,28 +59,28 @@ public static class AccountCommand
                     if (name == null && !args[i].StartsWith('-'))
                         name = args[i];
                     else
-                        throw new CliException(ExitCode.InvalidInput,
+                        throw new CliException(ExitCodes.UsageError,
                             "argument inconnu pour account add : " + args[i]);
                     break;
             }
         }
 
         if (name == null || apiUser == null || !apiKeyStdin)
-            throw new CliException(ExitCode.InvalidInput,
+            throw new CliException(ExitCodes.UsageError,
                 "usage : account add <nom>|<espace>/<nom> --provider namecheap --client-ip <ipv4>\n" +
                 "                    --api-user <utilisateur> --api-key-stdin\n" +
                 "                    [--user-name <compte>] [--sandbox] [--endpoint <url>]");
 
         var providerEnum = ParseProvider(provider);
         if (clientIp == null)
-            throw new CliException(ExitCode.InvalidInput,
+            throw new CliException(ExitCodes.UsageError,
                 "option --client-ip requise pour namecheap (ip IPv4 whitelistée dans le panneau api du compte).");
         if (!IPAddress.TryParse(clientIp, out var clientIpAddress) ||
             clientIpAddress.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
-            throw new CliException(ExitCode.InvalidInput, "valeur de --client-ip invalide : " + clientIp + " (ipv4 attendue).");
+            throw new CliException(ExitCodes.UsageError, "valeur de --client-ip invalide : " + clientIp + " (ipv4 attendue).");
         if (endpoint != null && (!Uri.TryCreate(endpoint, UriKind.Absolute, out var endpointUri)
                                  || endpointUri.Scheme is not ("http" or "https")))
-            throw new CliException(ExitCode.InvalidInput, "valeur de --endpoint invalide : " + endpoint + " (url http/https attendue).");
+            throw new CliException(ExitCodes.UsageError, "valeur de --endpoint invalide : " + endpoint + " (url http/https attendue).");
 
         var apiKey = ReadSecretFromStdin("clé d'api");
 
@@ -111,7 +111,7 @@ public static class AccountCommand
     internal static DnsProviderEnum ParseProvider(string? provider) => provider switch
     {
         null or "namecheap" => DnsProviderEnum.Namecheap,
-        _ => throw new CliException(ExitCode.InvalidInput,
+        _ => throw new CliException(ExitCodes.UsageError,
             "valeur de --provider invalide : " + provider + " (namecheap)."),
     };
 
@@ -120,13 +120,13 @@ public static class AccountCommand
     private static int Remove(ConfigCatalog catalog, IReadOnlyList<string> args)
     {
         if (args.Count != 1)
-            throw new CliException(ExitCode.InvalidInput, "usage : account remove <nom>|<espace>/<nom>");
+            throw new CliException(ExitCodes.UsageError, "usage : account remove <nom>|<espace>/<nom>");
 
         var resolved = catalog.TryResolveAccount(args[0]);
         if (resolved == null)
         {
             Terminal.Diagnostic("compte inconnu : " + args[0] + " — rien à supprimer.");
-            return ExitCode.Success;
+            return ExitCodes.Success;
         }
         var (ns, name) = resolved.Value;
 
@@ -135,7 +135,7 @@ public static class AccountCommand
             .Select(z => ns.Qualify(z.Key))
             .OrderBy(z => z, StringComparer.Ordinal).ToList();
         if (references.Count > 0)
-            throw new CliException(ExitCode.InvalidInput,
+            throw new CliException(ExitCodes.UsageError,
                 $"le compte {ns.Qualify(name)} est référencé par la ou les zones : {string.Join(", ", references)}" +
                 " — retirer d'abord ces zones (`dns-client zone remove`).");
 
@@ -144,7 +144,7 @@ public static class AccountCommand
         ns.Config.Save();
 
         Terminal.Diagnostic("compte supprimé : " + ns.Qualify(name));
-        return ExitCode.Success;
+        return ExitCodes.Success;
     }
 
     private static int List(ConfigCatalog catalog, bool json)
@@ -152,9 +152,9 @@ public static class AccountCommand
         if (json)
         {
             Terminal.Out(JsonSerializer.Serialize(
-                catalog.AllAccounts().ToDictionary(e => e.Namespace.Qualify(e.Name), e => e.Config, StringComparer.Ordinal),
+                catalog.AllAccounts().ToDictionary(e => e.Namespace.Qualify(e.Name), e => e.Account, StringComparer.Ordinal),
                 JsonDefaults.Output));
-            return ExitCode.Success;
+            return ExitCodes.Success;
         }
 
         Terminal.Diagnostic($"racine de configuration : {catalog.Root} ({ConfigDirectory.SourceLabel})");
@@ -168,7 +168,7 @@ public static class AccountCommand
         }
         if (!any)
             Terminal.Out("(aucun compte déclaré)");
-        return ExitCode.Success;
+        return ExitCodes.Success;
     }
 
     private static int Domains(ConfigCatalog catalog, string? sessionId, IReadOnlyList<string> args)
@@ -182,12 +182,12 @@ public static class AccountCommand
             else if (accountName == null && !arg.StartsWith('-'))
                 accountName = arg;
             else
-                throw new CliException(ExitCode.InvalidInput,
+                throw new CliException(ExitCodes.UsageError,
                     "argument inconnu pour account domains : " + arg);
         }
 
         if (accountName == null)
-            throw new CliException(ExitCode.InvalidInput, "usage : account domains <nom>|<espace>/<nom> [--json]");
+            throw new CliException(ExitCodes.UsageError, "usage : account domains <nom>|<espace>/<nom> [--json]");
 
         var (ns, name) = catalog.ResolveAccount(accountName);
         var qualified = ns.Qualify(name);
@@ -241,7 +241,7 @@ public static class AccountCommand
             foreach (var domain in snapshot.Domains.OrderBy(d => d.Name, StringComparer.Ordinal))
                 Terminal.Out(domain.Display());
         }
-        return ExitCode.Success;
+        return ExitCodes.Success;
     }
 
     private static void EmitJson(bool json, string account, AccountConfig config, DomainsSnapshot snapshot,
@@ -263,19 +263,19 @@ public static class AccountCommand
     internal static string ReadSecretFromStdin(string label)
     {
         if (!System.Console.IsInputRedirected)
-            throw new CliException(ExitCode.InvalidInput, label +
+            throw new CliException(ExitCodes.UsageError, label +
                 " attendue sur l'entrée standard (ex. `echo … | dns-client account add …`).");
 
         var value = System.Console.In.ReadToEnd().TrimStart('\uFEFF').TrimEnd('\r', '\n');
         if (value.Length == 0)
-            throw new CliException(ExitCode.InvalidInput, label + " vide reçue sur stdin.");
+            throw new CliException(ExitCodes.UsageError, label + " vide reçue sur stdin.");
         return value;
     }
 
     private static string NextValue(IReadOnlyList<string> args, ref int index, string option)
     {
         if (index + 1 >= args.Count)
-            throw new CliException(ExitCode.InvalidInput, "valeur manquante pour " + option + ".");
+            throw new CliException(ExitCodes.UsageError, "valeur manquante pour " + option + ".");
         return args[++index];
     }
 

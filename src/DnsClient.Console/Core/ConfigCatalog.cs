@@ -106,7 +106,7 @@ public sealed class ConfigCatalog
             return existing;
 
         if (!ConfigNamespace.IsValidName(name))
-            throw new CliException(ExitCodes.InvalidParameter, $"nom d'espace de configuration invalide : {name} (lettres, chiffres, `.`, `_`, `-`, premier caractère alphanumérique ; `{ConfigNamespace.SessionsDirectoryName}` est réservé).");
+            throw new CliException(ExitCodes.UsageError, $"nom d'espace de configuration invalide : {name} (lettres, chiffres, `.`, `_`, `-`, premier caractère alphanumérique ; `{ConfigNamespace.SessionsDirectoryName}` est réservé).");
 
         var created = new ConfigNamespace(name, Path.Combine(Root, name));
         _namespaces.Add(created);
@@ -153,7 +153,7 @@ public sealed class ConfigCatalog
      *****************************************************************************/
     public (ConfigNamespace Namespace, string Name) ResolveZone(string reference)
     {
-        return TryResolveZone(reference) ?? throw new CliException(ExitCodes.UnknownZoneAccount, $"zone inconnue : {reference} (voir `dns-client zone list`)");
+        return TryResolveZone(reference) ?? throw new CliException(ExitCodes.ConfigurationError, $"zone inconnue : {reference} (voir `dns-client zone list`)");
     }
 
     /*****************************************************************************
@@ -194,7 +194,7 @@ public sealed class ConfigCatalog
      *****************************************************************************/
     public (ConfigNamespace Namespace, string Name) ResolveAccount(string reference)
     {
-        return TryResolveAccount(reference) ?? throw new CliException(ExitCodes.UnknownZoneAccount, $"compte inconnu : {reference} (voir `dns-client account list`)");
+        return TryResolveAccount(reference) ?? throw new CliException(ExitCodes.ConfigurationError, $"compte inconnu : {reference} (voir `dns-client account list`)");
     }
 
     /*****************************************************************************
@@ -298,7 +298,7 @@ public sealed class ConfigCatalog
         if (fallback is not null)
             return fallback;
 
-        throw new CliException(ExitCodes.UnknownZoneAccount, $"{ambiguousLabel} : {name} est {declaredLabel} dans plusieurs espaces de configuration sans espace default — " +
+        throw new CliException(ExitCodes.ConfigurationError, $"{ambiguousLabel} : {name} est {declaredLabel} dans plusieurs espaces de configuration sans espace default — " +
                                                              $"préciser l'espace ({string.Join(" ou ", candidates.Select(ns => ns.Qualify(name)))}).");
     }
 

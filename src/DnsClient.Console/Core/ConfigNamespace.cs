@@ -92,7 +92,7 @@ public sealed partial class ConfigNamespace
             return account;
 
         string suffix = referencedByZone == null ? "" : $" (référencé par la zone {Qualify(referencedByZone)})";
-        throw new CliException(ExitCodes.UnknownZoneAccount, $"compte inconnu dans l'espace {Name} : {name}{suffix} (voir `dns-client account list`)");
+        throw new CliException(ExitCodes.ConfigurationError, $"compte inconnu dans l'espace {Name} : {name}{suffix} (voir `dns-client account list`)");
     }
 
     /*****************************************************************************

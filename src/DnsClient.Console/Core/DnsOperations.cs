@@ -31,7 +31,7 @@ public static class DnsOperations
         string value = operation.Trim().ToLowerInvariant();
 
         if (!Known.Contains(value))
-            throw new CliException(ExitCodes.InvalidParameter, $"opération dns invalide : {operation} (attendu : {string.Join(", ", Known)}).");
+            throw new CliException(ExitCodes.UsageError, $"opération dns invalide : {operation} (attendu : {string.Join(", ", Known)}).");
 
         return value;
     }
@@ -47,7 +47,7 @@ public static class DnsOperations
         raw = raw.Trim();
 
         if (raw.Length == 0)
-            throw new CliException(ExitCodes.InvalidParameter, "liste d'opérations vide.");
+            throw new CliException(ExitCodes.UsageError, "liste d'opérations vide.");
 
         if (raw == "*")
             return ["*"];

@@ -15,7 +15,7 @@ public static class DnsRecordTypes
         string value = type.Trim().ToUpperInvariant();
 
         if (!Known.Contains(value))
-            throw new CliException(ExitCodes.InvalidParameter, $"type d'entrée dns invalide : {type} (attendu : {string.Join(", ", Known)}).");
+            throw new CliException(ExitCodes.UsageError, $"type d'entrée dns invalide : {type} (attendu : {string.Join(", ", Known)}).");
 
         return value;
     }

@@ -113,7 +113,7 @@ public sealed class SessionStore
         if (existing == null)
             return Create(id, explicitStart: false);
         if (existing.EndedAt != null)
-            throw new CliException(ExitCode.InvalidInput,
+            throw new CliException(ExitCodes.UsageError,
                 "la session " + id + " est terminée et ne peut pas être réutilisée — choisir un autre identifiant.");
 
         Touch(existing);
@@ -130,11 +130,11 @@ public sealed class SessionStore
         if (id != null)
         {
             if (!ValidIdRegex.IsMatch(id))
-                throw new CliException(ExitCode.InvalidInput,
+                throw new CliException(ExitCodes.UsageError,
                     "identifiant de session invalide : " + id
                     + " (1 à 64 caractères parmi [a-zA-Z0-9_-]).");
             if (explicitStart && Find(id) != null)
-                throw new CliException(ExitCode.InvalidInput, "la session " + id + " existe déjà.");
+                throw new CliException(ExitCodes.UsageError, "la session " + id + " existe déjà.");
         }
         else
         {
