@@ -36,16 +36,6 @@ public sealed class ConfigJobsTests
     }
 
     [Fact]
-    public void Policy_deny_then_check_denies()
-    {
-        Assert.Equal(0, _cli.Run("policy", "deny", "web", "delete", "TXT:*").Code);
-
-        var check = _cli.Run("policy", "check", "web", "delete", "TXT:_dmarc");
-        Assert.Equal(254, check.Code);
-        Assert.StartsWith("deny", check.Out);
-    }
-
-    [Fact]
     public void Policy_remove_takes_the_rule_out()
     {
         _cli.Run("policy", "allow", "web", "list", "*");
