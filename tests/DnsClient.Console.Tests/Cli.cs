@@ -10,6 +10,9 @@ public sealed class Cli
 {
     public string WorkDir { get; } = Directory.CreateTempSubdirectory("dns-client-").FullName;
 
+    /// <summary>The locale the program runs under (LC_ALL), or null for the inherited one.</summary>
+    public string? Locale { get; set; }
+
     public (int Code, string Out, string Err) Run(params string[] args) => RunWithInput("", args);
 
     public (int Code, string Out, string Err) RunWithInput(string stdin, params string[] args)
@@ -28,6 +31,8 @@ public sealed class Cli
             start.ArgumentList.Add(arg);
         start.Environment.Remove("DNSCLIENT_HOME");
         start.Environment.Remove("DNSCLIENT_NO_SESSIONS");
+        if (Locale != null)
+            start.Environment["LC_ALL"] = Locale;
 
         using var process = Process.Start(start)!;
         process.StandardInput.Write(stdin);

@@ -145,6 +145,22 @@ public sealed class ConfigJobsTests
     }
 
     [Fact]
+    public void Session_ids_files_and_dates_keep_their_format_in_any_locale()
+    {
+        var year = DateTime.UtcNow.Year;
+        _cli.Locale = "th_TH.UTF-8";
+        var id = _cli.Run("session", "start").Out.Trim();
+        _cli.Locale = "fi_FI.UTF-8";
+        _cli.Run("session", "end", id);
+
+        Assert.Matches($@"^{year}\d{{4}}-\d{{6}}-[a-z0-9]{{4}}$", id);
+        Assert.Matches($@"^{id}  ended    activité : {year}-\d\d-\d\dT\d\d:\d\d:\d\dZ", _cli.Run("session", "list").Out);
+        var journal = Directory.GetFiles(Path.Combine(_cli.WorkDir, ".log/dns-client/sessions"), "*.jsonl").Single();
+        Assert.Matches($@"^{year}\d{{10}}-{id}\.jsonl$", Path.GetFileName(journal));
+        Assert.Matches(@"""at"":""\d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ"",""type"":""session_ended""", File.ReadAllText(journal));
+    }
+
+    [Fact]
     public void Session_option_creates_then_reuses_until_ended()
     {
         Assert.Equal(0, _cli.Run("--session", "work", "zone", "list").Code);

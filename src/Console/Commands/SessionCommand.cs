@@ -95,8 +95,8 @@ public static class SessionCommand
         }
         var restant = current.LastActivityAt.AddMinutes(inactivityMinutes) - DateTime.UtcNow;
         Terminal.Out("session    : " + current.Id);
-        Terminal.Out($"début      : {current.StartedAt:yyyy-MM-ddTHH:mm:ssZ}");
-        Terminal.Out($"activité   : {current.LastActivityAt:yyyy-MM-ddTHH:mm:ssZ}");
+        Terminal.Out(FormattableString.Invariant($"début      : {current.StartedAt:yyyy-MM-ddTHH:mm:ssZ}"));
+        Terminal.Out(FormattableString.Invariant($"activité   : {current.LastActivityAt:yyyy-MM-ddTHH:mm:ssZ}"));
         Terminal.Out($"expiration : dans {Math.Max(0, (int)Math.Ceiling(restant.TotalMinutes))} min");
         return ExitCodes.Success;
     }
@@ -118,7 +118,7 @@ public static class SessionCommand
         foreach (var session in all)
         {
             var state = session.State(inactivityMinutes, now).ToString().ToLowerInvariant();
-            Terminal.Out($"{session.Id}  {state,-7}  activité : {session.LastActivityAt:yyyy-MM-ddTHH:mm:ssZ}");
+            Terminal.Out(FormattableString.Invariant($"{session.Id}  {state,-7}  activité : {session.LastActivityAt:yyyy-MM-ddTHH:mm:ssZ}"));
         }
         return ExitCodes.Success;
     }

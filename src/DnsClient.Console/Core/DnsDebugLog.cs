@@ -9,7 +9,7 @@ namespace DnsClient.Console.Core;
 public static class DnsDebugLog
 {
     /// <summary>The log file's name for the current day — dns-debug-&lt;YYYY-MM-DD&gt;.log.</summary>
-    public static string FileName => $"dns-debug-{DateTime.Now:yyyy-MM-dd}.log";
+    public static string FileName => FormattableString.Invariant($"dns-debug-{DateTime.Now:yyyy-MM-dd}.log");
 
     /// <summary>The path of the current day's debug log.</summary>
     public static string FilePath => Path.Combine(ConfigDirectory.LogRoot, FileName);
@@ -29,7 +29,7 @@ public static class DnsDebugLog
         var block = new System.Text.StringBuilder();
 
         /* ----- EN-TÊTE : HORODATAGE UTC, CONTEXTE ET FOURNISSEUR ----- */
-        block.Append("===== ").Append(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")).Append(' ')
+        block.Append("===== ").Append(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)).Append(' ')
              .Append(context).Append(" (").Append(provider.ToString().ToLowerInvariant()).Append(") =====\n");
         block.Append(">>> REQUEST: POST ").Append(url).Append('\n');
 

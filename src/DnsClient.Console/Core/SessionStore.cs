@@ -147,7 +147,7 @@ public sealed class SessionStore
             Id = id,
             StartedAt = now,
             LastActivityAt = now,
-            JournalFile = $"{now.ToLocalTime():yyyyMMddHHmmss}-{id}.jsonl",
+            JournalFile = FormattableString.Invariant($"{now.ToLocalTime():yyyyMMddHHmmss}-{id}.jsonl"),
         };
         Sessions.Add(session);
         Save();
@@ -194,7 +194,7 @@ public sealed class SessionStore
         {
             var suffix = new string(Enumerable.Range(0, 4)
                 .Select(_ => GeneratedIdAlphabet[Random.Shared.Next(GeneratedIdAlphabet.Length)]).ToArray());
-            id = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{suffix}";
+            id = FormattableString.Invariant($"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{suffix}");
         }
         while (Find(id) != null);
         return id;
