@@ -158,10 +158,12 @@ public sealed class ProviderJobsTests : IDisposable
     {
         AllowAll();
         _cli.Run("session", "start", "s1");
+        _cli.Locale = "th_TH.UTF-8";
 
         Add("A", "www", "192.0.2.1");
 
         var log = DebugLog();
+        Assert.Matches($@"^===== {DateTime.UtcNow.Year}-\d\d-\d\dT\d\d:\d\d:\d\dZ namecheap\.domains\.dns\.getHosts default/web \(namecheap\) =====", log);
         Assert.Contains("namecheap.domains.dns.setHosts default/web", log);
         Assert.Contains(">>> PARAM: ApiKey: [REDACTED]", log);
         Assert.DoesNotContain(NamecheapStub.ApiKey, log);

@@ -54,7 +54,7 @@ public static class RecordCommand
         var calls = new List<ProviderCall>();
         var stopwatch = Stopwatch.StartNew();
 
-        var snapshot = DnsRunner.GetHosts(o.Zone, account, zoneConfig.Domain, credential, timeout);
+        var snapshot = DnsRunner.GetHosts(zone, account, zoneConfig.Domain, credential, timeout);
         calls.Add(snapshot.Call);
         if (snapshot.TimedOut)
         {
