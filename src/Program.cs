@@ -41,19 +41,19 @@ public static class Program
         if (rest.Count == 0 || rest[0] is "--help" or "-h" or "help")
         {
             PrintHelp();
-            return 0;
+            return ExitCodes.Success;
         }
 
         if (rest[0] is "--version" or "-v")
         {
             Terminal.Out("dns-client " + ResolveVersion());
-            return 0;
+            return ExitCodes.Success;
         }
 
         if (rest[0] is "--readme" or "readme")
         {
             Terminal.Out(EmbeddedReadme.Load());
-            return 0;
+            return ExitCodes.Success;
         }
 
         var command = rest[0];
@@ -70,7 +70,7 @@ public static class Program
             "account" => AccountCommand.Run(commandArgs, catalog, sessionId),
             "zone" => ZoneCommand.Run(commandArgs, catalog, sessionId),
             "session" => SessionCommand.Run(commandArgs, catalog),
-            _ => throw new CliException(252, "commande inconnue : " + command + " (voir `dns-client --help`)"),
+            _ => throw new CliException(ExitCodes.UsageError, "commande inconnue : " + command + " (voir `dns-client --help`)"),
         };
     }
 
@@ -99,13 +99,13 @@ public static class Program
             if (args[i] == "--config-dir")
             {
                 if (i + 1 >= args.Length)
-                    throw new CliException(252, "valeur manquante pour --config-dir.");
+                    throw new CliException(ExitCodes.UsageError, "valeur manquante pour --config-dir.");
                 configDir = args[++i];
             }
             else if (args[i] == "--session")
             {
                 if (i + 1 >= args.Length)
-                    throw new CliException(252, "valeur manquante pour --session.");
+                    throw new CliException(ExitCodes.UsageError, "valeur manquante pour --session.");
                 sessionId = args[++i];
             }
             else if (args[i] == "--no-sessions")

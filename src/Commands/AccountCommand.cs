@@ -104,7 +104,7 @@ public static class AccountCommand
         var sandboxSuffix = sandbox ? ", sandbox" : "";
         Terminal.Diagnostic($"compte enregistré : {qualifiedName} ({ProviderLabel(providerEnum)}"
             + sandboxSuffix + $", api-user : {apiUser}) [{nsCreate.Directory}]");
-        return 0;
+        return ExitCodes.Success;
     }
 
     /// <summary>Fournisseur d'une option <c>--provider</c> : seul Namecheap est supporté (valeur par défaut).</summary>
@@ -212,7 +212,7 @@ public static class AccountCommand
             store.Touch(session);
             Terminal.Diagnostic("aucune réponse du fournisseur — délai dépassé.");
             EmitJson(json, qualified, account, snapshot, null, stopwatch.ElapsedMilliseconds, true);
-            return 251;
+            return ExitCodes.Timeout;
         }
 
         if (snapshot.Errors.Count > 0)
@@ -223,7 +223,7 @@ public static class AccountCommand
             foreach (var message in snapshot.Errors)
                 Terminal.Diagnostic("erreur du fournisseur : " + message);
             EmitJson(json, qualified, account, snapshot, error, stopwatch.ElapsedMilliseconds, false);
-            return 1;
+            return ExitCodes.ProviderError;
         }
 
         Log(session, qualified, account.Provider, snapshot.Domains.Count, snapshot, null, stopwatch);

@@ -10,7 +10,7 @@ public static class PolicyCommand
     {
         if (args.Count == 0)
         {
-            throw new CliException(252, "sous-commande policy manquante (check, allow, deny, remove, list).");
+            throw new CliException(ExitCodes.UsageError, "sous-commande policy manquante (check, allow, deny, remove, list).");
         }
 
         var sub = args[0];
@@ -22,23 +22,23 @@ public static class PolicyCommand
             case "allow":
                 Add(catalog, ParseRule(rest, "policy allow <zone> <opérations> <motif-entrée>"),
                     PolicyListEnum.Allow);
-                return 0;
+                return ExitCodes.Success;
             case "deny":
                 Add(catalog, ParseRule(rest, "policy deny <zone> <opérations> <motif-entrée>"),
                     PolicyListEnum.Deny);
-                return 0;
+                return ExitCodes.Success;
             case "remove":
             {
                 var rule = ParseRule(rest, "policy remove <zone> <opérations> <motif-entrée>");
                 var (ns, zone) = catalog.ResolvePolicyScope(rule.Zone);
                 rule.Zone = zone;
                 ns.Policy.Remove(rule);
-                return 0;
+                return ExitCodes.Success;
             }
             case "list":
                 return List(catalog, rest.Contains("--json"));
             default:
-                throw new CliException(252, "sous-commande policy inconnue : " + sub);
+                throw new CliException(ExitCodes.UsageError, "sous-commande policy inconnue : " + sub);
         }
     }
 
@@ -53,7 +53,7 @@ public static class PolicyCommand
     {
         if (args.Count != 3)
         {
-            throw new CliException(252, "usage : " + usage);
+            throw new CliException(ExitCodes.UsageError, "usage : " + usage);
         }
 
         return new PolicyRule
@@ -68,7 +68,7 @@ public static class PolicyCommand
     {
         if (args.Count != 3)
         {
-            throw new CliException(252, "usage : policy check <zone> <opération> <entrée>");
+            throw new CliException(ExitCodes.UsageError, "usage : policy check <zone> <opération> <entrée>");
         }
 
         var (ns, zone) = catalog.ResolvePolicyScope(args[0]);
@@ -79,9 +79,9 @@ public static class PolicyCommand
         Terminal.Out($"{evaluation.Decision.ToString().ToLowerInvariant(),-8} {ns.Qualify(zone)} {operation} {record}{detail}");
         return evaluation.Decision switch
         {
-            PolicyDecisionEnum.Allow => 0,
-            PolicyDecisionEnum.Deny => 254,
-            _ => 253,
+            PolicyDecisionEnum.Allow => ExitCodes.Success,
+            PolicyDecisionEnum.Deny => ExitCodes.Denied,
+            _ => ExitCodes.ApprovalRequired,
         };
     }
 
@@ -99,14 +99,14 @@ public static class PolicyCommand
                 },
                 StringComparer.Ordinal);
             Terminal.Out(JsonSerializer.Serialize(root, JsonDefaults.Output));
-            return 0;
+            return ExitCodes.Success;
         }
 
         Terminal.Diagnostic($"racine de configuration : {catalog.Root} ({ConfigDirectory.SourceLabel})");
         if (catalog.Namespaces.Count == 0)
         {
             Terminal.Out("(aucun espace de configuration)");
-            return 0;
+            return ExitCodes.Success;
         }
         foreach (var ns in catalog.Namespaces)
         {
@@ -114,7 +114,7 @@ public static class PolicyCommand
             PrintSection("allow", ns.Policy.Allow);
             PrintSection("deny", ns.Policy.Deny);
         }
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static List<PolicyRule> Sorted(IEnumerable<PolicyRule> rules) =>

@@ -16,7 +16,7 @@ public static class RecordCommand
     public static int Run(IReadOnlyList<string> args, ConfigCatalog catalog, string sessionId)
     {
         if (args.Count == 0)
-            throw new CliException(252, "sous-commande record manquante (list, add, update, delete).");
+            throw new CliException(ExitCodes.UsageError, "sous-commande record manquante (list, add, update, delete).");
 
         var operation = DnsOperations.Normalize(args[0]);
         var o = ParseOptions(operation, args.Skip(1).ToList());
@@ -40,12 +40,12 @@ public static class RecordCommand
         {
             Terminal.Diagnostic(
                 $"opération refusée par la politique (deny : {evaluation.MatchedRule.Display()}, espace {ns.Name}).");
-            return Emit(context, 254, changed: false, records: null, recordCount: null, new List<ProviderCall>());
+            return Emit(context, ExitCodes.Denied, changed: false, records: null, recordCount: null, new List<ProviderCall>());
         }
         if (evaluation.Decision == PolicyDecisionEnum.Unknown && !o.Once)
         {
             ReportUnknown(zone, operation, target);
-            return Emit(context, 253, changed: false, records: null, recordCount: null, new List<ProviderCall>());
+            return Emit(context, ExitCodes.ApprovalRequired, changed: false, records: null, recordCount: null, new List<ProviderCall>());
         }
         if (evaluation.Decision == PolicyDecisionEnum.Unknown)
             Terminal.Diagnostic("opération ponctuelle (--once) : la décision n'est pas persistée.");
@@ -59,7 +59,7 @@ public static class RecordCommand
         if (snapshot.TimedOut)
         {
             Terminal.Diagnostic($"aucune réponse après {timeout.TotalSeconds:0} s — délai dépassé. Augmentez --timeout (0 = illimité).");
-            return Emit(context, 251, changed: false, records: null, recordCount: null, calls, durationMs: stopwatch.ElapsedMilliseconds, timedOut: true);
+            return Emit(context, ExitCodes.Timeout, changed: false, records: null, recordCount: null, calls, durationMs: stopwatch.ElapsedMilliseconds, timedOut: true);
         }
         if (snapshot.Errors.Count > 0)
             return EmitProviderErrors(context, snapshot.Errors, calls, stopwatch.ElapsedMilliseconds);
@@ -97,7 +97,7 @@ public static class RecordCommand
             foreach (var record in records)
                 Terminal.Out(record.Display());
         }
-        return Emit(context, 0, changed: false, records, recordCount: snapshot.Records.Count, calls, durationMs: stopwatch.ElapsedMilliseconds);
+        return Emit(context, ExitCodes.Success, changed: false, records, recordCount: snapshot.Records.Count, calls, durationMs: stopwatch.ElapsedMilliseconds);
     }
 
     // --- add / update / delete (setHosts complet) ------------------------------------------
@@ -188,7 +188,7 @@ public static class RecordCommand
         {
             Terminal.Diagnostic($"aucune réponse du fournisseur après {timeout.TotalSeconds:0} s — délai dépassé sur setHosts.");
             Terminal.Diagnostic("l'état de la zone est incertain : relancer `dns-client record list` pour constater l'état réel.");
-            return Emit(context, 251, changed: false, records: null, recordCount: null, calls, durationMs: stopwatch.ElapsedMilliseconds, timedOut: true);
+            return Emit(context, ExitCodes.Timeout, changed: false, records: null, recordCount: null, calls, durationMs: stopwatch.ElapsedMilliseconds, timedOut: true);
         }
         if (outcome.Errors.Count > 0)
             return EmitProviderErrors(context, outcome.Errors, calls, stopwatch.ElapsedMilliseconds);
@@ -196,7 +196,7 @@ public static class RecordCommand
         if (!context.Json)
             foreach (var record in touched)
                 Terminal.Out(record.Display());
-        return Emit(context, 0, changed: true, touched, recordCount: records.Count, calls, durationMs: stopwatch.ElapsedMilliseconds);
+        return Emit(context, ExitCodes.Success, changed: true, touched, recordCount: records.Count, calls, durationMs: stopwatch.ElapsedMilliseconds);
     }
 
     // --- utilitaires -----------------------------------------------------------------------
@@ -230,14 +230,14 @@ public static class RecordCommand
     private static int EmitConflict(OperationContext context, string message, List<ProviderCall> calls, int recordCount, Stopwatch stopwatch)
     {
         Terminal.Diagnostic(message);
-        return Emit(context, 2, changed: false, records: null, recordCount: recordCount, calls, error: message, durationMs: stopwatch.ElapsedMilliseconds);
+        return Emit(context, ExitCodes.RecordConflict, changed: false, records: null, recordCount: recordCount, calls, error: message, durationMs: stopwatch.ElapsedMilliseconds);
     }
 
     private static int EmitProviderErrors(OperationContext context, List<string> errors, List<ProviderCall> calls, long durationMs, bool changed = false, int? recordCount = null)
     {
         foreach (var error in errors)
             Terminal.Diagnostic("erreur du fournisseur : " + error);
-        return Emit(context, 1, changed, records: null, recordCount, calls, error: string.Join(" ; ", errors), durationMs);
+        return Emit(context, ExitCodes.ProviderError, changed, records: null, recordCount, calls, error: string.Join(" ; ", errors), durationMs);
     }
 
     private static int Emit(OperationContext context, int exitCode, bool changed, List<DnsRecord>? records,
@@ -282,41 +282,41 @@ public static class RecordCommand
                 case "--json": json = true; break;
                 case "--once": once = true; break;
                 default:
-                    throw new CliException(252, "option inconnue pour record " + operation + " : " + args[i]);
+                    throw new CliException(ExitCodes.UsageError, "option inconnue pour record " + operation + " : " + args[i]);
             }
         }
         if (zone == null)
-            throw new CliException(252, "option --zone requise.");
+            throw new CliException(ExitCodes.UsageError, "option --zone requise.");
         if (name != null && name.Length == 0)
-            throw new CliException(252, "valeur de --name vide (utiliser @ pour la racine de la zone).");
+            throw new CliException(ExitCodes.UsageError, "valeur de --name vide (utiliser @ pour la racine de la zone).");
 
         switch (operation)
         {
             case "list":
                 Forbid(operation, ("--value", value), ("--old-value", oldValue));
                 if (ttl.HasValue || mxPref.HasValue)
-                    throw new CliException(252, "--ttl et --mx-pref ne s'appliquent pas à record list.");
+                    throw new CliException(ExitCodes.UsageError, "--ttl et --mx-pref ne s'appliquent pas à record list.");
                 break;
             case "add":
                 RequireTypeAndName(operation, type, name);
                 if (value == null)
-                    throw new CliException(252, "option --value requise pour record add.");
+                    throw new CliException(ExitCodes.UsageError, "option --value requise pour record add.");
                 Forbid(operation, ("--old-value", oldValue));
                 break;
             case "update":
                 RequireTypeAndName(operation, type, name);
                 if (value == null && !ttl.HasValue && !mxPref.HasValue)
-                    throw new CliException(252, "record update : au moins un changement requis (--value, --ttl ou --mx-pref).");
+                    throw new CliException(ExitCodes.UsageError, "record update : au moins un changement requis (--value, --ttl ou --mx-pref).");
                 break;
             default: // delete
                 RequireTypeAndName(operation, type, name);
                 Forbid(operation, ("--old-value", oldValue));
                 if (ttl.HasValue || mxPref.HasValue)
-                    throw new CliException(252, "--ttl et --mx-pref ne s'appliquent pas à record delete.");
+                    throw new CliException(ExitCodes.UsageError, "--ttl et --mx-pref ne s'appliquent pas à record delete.");
                 break;
         }
         if (mxPref.HasValue && type != "MX")
-            throw new CliException(252, "--mx-pref ne s'applique qu'aux entrées MX.");
+            throw new CliException(ExitCodes.UsageError, "--mx-pref ne s'applique qu'aux entrées MX.");
 
         return new RecordOptions(zone, type, name, value, oldValue, ttl, mxPref, timeout, json, once);
     }
@@ -324,28 +324,28 @@ public static class RecordCommand
     private static void RequireTypeAndName(string operation, string? type, string? name)
     {
         if (type == null || name == null)
-            throw new CliException(252, "options --type et --name requises pour record " + operation + ".");
+            throw new CliException(ExitCodes.UsageError, "options --type et --name requises pour record " + operation + ".");
     }
 
     private static void Forbid(string operation, params (string option, string? value)[] options)
     {
         foreach (var option in options)
             if (option.value != null)
-                throw new CliException(252, option.option + " ne s'applique pas à record " + operation + ".");
+                throw new CliException(ExitCodes.UsageError, option.option + " ne s'applique pas à record " + operation + ".");
     }
 
     private static int ParseInt(IReadOnlyList<string> args, ref int index, string option, int min, int max)
     {
         var raw = NextValue(args, ref index, option);
         if (!int.TryParse(raw, out var value) || value < min || value > max)
-            throw new CliException(252, $"valeur de {option} invalide : {raw} (entier entre {min} et {max}).");
+            throw new CliException(ExitCodes.UsageError, $"valeur de {option} invalide : {raw} (entier entre {min} et {max}).");
         return value;
     }
 
     private static string NextValue(IReadOnlyList<string> args, ref int index, string option)
     {
         if (index + 1 >= args.Count)
-            throw new CliException(252, "valeur manquante pour " + option + ".");
+            throw new CliException(ExitCodes.UsageError, "valeur manquante pour " + option + ".");
         return args[++index];
     }
 

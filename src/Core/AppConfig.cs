@@ -79,7 +79,7 @@ public sealed class AppConfigStore
         catch (JsonException e)
         {
             throw new CliException(
-                250,
+                ExitCodes.ConfigurationError,
                 "fichier de configuration invalide (" + path + ") : " + e.Message);
         }
     }

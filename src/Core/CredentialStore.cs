@@ -51,7 +51,7 @@ public sealed class CredentialStore
         }
         catch (JsonException e)
         {
-            throw new CliException(250, $"fichier d'identifiants invalide ({path}) : {e.Message}");
+            throw new CliException(ExitCodes.ConfigurationError, $"fichier d'identifiants invalide ({path}) : {e.Message}");
         }
     }
 
@@ -64,7 +64,7 @@ public sealed class CredentialStore
     public AccountCredential Require(string name)
     {
         if (!Credentials.TryGetValue(name, out var credential))
-            throw new CliException(250, $"identifiants absents pour le compte {name} — re-déclarer le compte (`dns-client account add`).");
+            throw new CliException(ExitCodes.ConfigurationError, $"identifiants absents pour le compte {name} — re-déclarer le compte (`dns-client account add`).");
 
         return credential;
     }

@@ -53,7 +53,7 @@ public sealed class PolicyStore
         }
         catch (JsonException error)
         {
-            throw new CliException(250, $"fichier de politique invalide ({file}) : {error.Message}");
+            throw new CliException(ExitCodes.ConfigurationError, $"fichier de politique invalide ({file}) : {error.Message}");
         }
     }
 
@@ -63,7 +63,7 @@ public sealed class PolicyStore
     {
         if (rule.Zone.Length == 0 || rule.Record.Length == 0)
         {
-            throw new CliException(252, "règle refusée : zone et motif d'entrée sont requis.");
+            throw new CliException(ExitCodes.UsageError, "règle refusée : zone et motif d'entrée sont requis.");
         }
 
         if (list == PolicyListEnum.Allow
@@ -71,7 +71,7 @@ public sealed class PolicyStore
             && rule.Record == "*"
             && rule.Operations is ["*"])
         {
-            throw new CliException(252, "règle refusée : une autorisation universelle (* * *) viderait la politique de son sens.");
+            throw new CliException(ExitCodes.UsageError, "règle refusée : une autorisation universelle (* * *) viderait la politique de son sens.");
         }
         var target      = ListFor(list);
         var listName    = list.ToString().ToLowerInvariant();
@@ -80,7 +80,7 @@ public sealed class PolicyStore
         if (other.Any(rule.SameAs))
         {
             throw new CliException(
-                252,
+                ExitCodes.UsageError,
                 $"la règle figure déjà dans la liste {otherName} — retirer d'abord avec `dns-client policy remove {Qualify(rule.Zone)} \"{String.Join(",", rule.Operations)}\" \"{rule.Record}\"`.");
         }
         if (target.Any(rule.SameAs))

@@ -19,7 +19,7 @@ public readonly record struct QualifiedName(
         var trimmed = reference.Trim();
         if (trimmed.Length == 0)
         {
-            throw new CliException(252, $"{kind} vide.");
+            throw new CliException(ExitCodes.UsageError, $"{kind} vide.");
         }
 
         var separator = trimmed.IndexOf(Separator);
@@ -32,7 +32,7 @@ public readonly record struct QualifiedName(
         var name = trimmed[(separator + 1)..];
         if (ns.Length == 0 || name.Length == 0 || name.Contains(Separator))
         {
-            throw new CliException(252, $"{kind} invalide : {reference} (forme attendue : <nom> ou <espace>/<nom>, un seul `/`).");
+            throw new CliException(ExitCodes.UsageError, $"{kind} invalide : {reference} (forme attendue : <nom> ou <espace>/<nom>, un seul `/`).");
         }
 
         return new QualifiedName(ns, name);

@@ -62,7 +62,7 @@ public sealed class SessionStore
         }
         catch (JsonException ex)
         {
-            throw new CliException(250,
+            throw new CliException(ExitCodes.ConfigurationError,
                 "index de sessions invalide (" + IndexFilePath + ") : " + ex.Message);
         }
     }
