@@ -115,8 +115,8 @@ public static class RecordCommand
             Type = options.Type!,
             Name = options.Name!,
             Value = options.Value!,
-            Ttl = options.Ttl ?? 1799,
-            MxPref = options.Type == "MX" ? options.MxPref ?? 10 : null,
+            Ttl = options.Ttl ?? DnsRecord.DefaultTtl,
+            MxPref = options.Type == "MX" ? options.MxPref ?? DnsRecord.DefaultMxPref : null,
         };
         var records = snapshot.Records.Select(r => r.Clone()).Append(added).ToList();
         // Aligner le type de courriel de la zone sur le type d'entrée ajouté (MX/MXE)
@@ -276,7 +276,7 @@ public static class RecordCommand
                 case "--name": name = NextValue(args, ref i, "--name").Trim().ToLowerInvariant(); break;
                 case "--value": value = NextValue(args, ref i, "--value"); break;
                 case "--old-value": oldValue = NextValue(args, ref i, "--old-value"); break;
-                case "--ttl": ttl = ParseInt(args, ref i, "--ttl", 60, 60000); break;
+                case "--ttl": ttl = ParseInt(args, ref i, "--ttl", DnsRecord.MinTtl, DnsRecord.MaxTtl); break;
                 case "--mx-pref": mxPref = ParseInt(args, ref i, "--mx-pref", 0, 65535); break;
                 case "--timeout": timeout = ParseInt(args, ref i, "--timeout", 0, int.MaxValue); break;
                 case "--json": json = true; break;

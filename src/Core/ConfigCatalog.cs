@@ -14,7 +14,7 @@ public sealed class ConfigCatalog
     /// them is a namespace. Finding them directly at the configuration root is reported, since they are
     /// ignored there.
     /// </summary>
-    private static readonly string[] ConfigurationFiles = ["config.json", "credentials.json", "policies.json"];
+    private static readonly string[] ConfigurationFiles = [AppConfigStore.FileName, CredentialStore.FileName, PolicyStore.FileName];
 
     private readonly List<ConfigNamespace> _namespaces;
 
@@ -41,7 +41,6 @@ public sealed class ConfigCatalog
     public static ConfigCatalog Load(string root)
     {
         var namespaces = new List<ConfigNamespace>();
-        string? legacyDirectory;
 
         if (Directory.Exists(root))
         {
@@ -51,7 +50,7 @@ public sealed class ConfigCatalog
             {
                 string name = Path.GetFileName(directory);
 
-                if (string.Equals(name, "sessions", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(name, ConfigNamespace.SessionsDirectoryName, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 if (ConfigurationFiles.Any(file => File.Exists(Path.Combine(directory, file))))
@@ -71,7 +70,7 @@ public sealed class ConfigCatalog
         var catalog = new ConfigCatalog(root, namespaces);
 
         /* ----- L'ANCIENNE CONFIGURATION HORS ARBRE : SIGNALÉE, JAMAIS FUSIONNÉE ----- */
-        legacyDirectory = Path.Combine(Environment.CurrentDirectory, ".dns-client");
+        var legacyDirectory = Path.Combine(Environment.CurrentDirectory, ConfigDirectory.LegacyDirectoryName);
 
         if (namespaces.Count == 0 && Directory.Exists(legacyDirectory))
             Terminal.Diagnostic($"ancienne configuration détectée dans {legacyDirectory} (ignorée) — déplacer config.json, credentials.json et policies.json " +

@@ -36,7 +36,7 @@ public static class DnsDebugLog
         foreach (var (name, value) in parameters)
         {
             bool secretName = name.Equals("ApiKey", StringComparison.OrdinalIgnoreCase);
-            string shown = secretName ? "[REDACTED]" : SecretMasker.MaskIn(value, credential);
+            string shown = secretName ? SecretMasker.Mask : SecretMasker.MaskIn(value, credential);
             block.Append(">>> PARAM: ").Append(name).Append(": ").Append(shown).Append('\n');
         }
         /* ----- LA RÉPONSE ----- */

@@ -114,7 +114,7 @@ public static class NamecheapDns
             parameters[$"RecordType{index}"] = records[i].Type;
             parameters[$"Address{index}"] = records[i].Value;
             parameters[$"TTL{index}"] = records[i].Ttl.ToString();
-            parameters[$"MXPref{index}"] = (records[i].MxPref ?? 10).ToString(); // 10 si absent
+            parameters[$"MXPref{index}"] = (records[i].MxPref ?? DnsRecord.DefaultMxPref).ToString();
         }
 
         if (!string.IsNullOrWhiteSpace(emailType))
@@ -238,7 +238,7 @@ public static class NamecheapDns
                 Type = (e.Attribute("Type")?.Value ?? "").ToUpperInvariant(),
                 Name = (e.Attribute("Name")?.Value ?? "").ToLowerInvariant(),
                 Value = e.Attribute("Address")?.Value ?? "",
-                Ttl = int.TryParse(e.Attribute("TTL")?.Value, out var ttl) ? ttl : 1799,
+                Ttl = int.TryParse(e.Attribute("TTL")?.Value, out var ttl) ? ttl : DnsRecord.DefaultTtl,
                 MxPref = e.Attribute("Type")?.Value?.Equals("MX", StringComparison.OrdinalIgnoreCase) == true
                          && int.TryParse(e.Attribute("MXPref")?.Value, out var pref) ? pref : null,
                 HostId = e.Attribute("HostId")?.Value,
