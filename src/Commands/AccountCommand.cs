@@ -84,26 +84,26 @@ public static class AccountCommand
 
         var apiKey = ReadSecretFromStdin("clé d'api");
 
-        var (nsCreate, accName) = catalog.ResolveAccountForWrite(name);
-        var qualifiedName = nsCreate.Qualify(accName);
+        var (ns, accountName) = catalog.ResolveAccountForWrite(name);
+        var qualifiedName = ns.Qualify(accountName);
 
-        if (nsCreate.Accounts.ContainsKey(accName))
+        if (ns.Accounts.ContainsKey(accountName))
             Terminal.Diagnostic("le compte " + qualifiedName + " existe déjà — déclaration et identifiants remplacés.");
 
-        nsCreate.Config.Config.Accounts[accName] = new AccountConfig
+        ns.Config.Config.Accounts[accountName] = new AccountConfig
         {
             Provider = providerEnum,
             ClientIp = clientIp,
             Sandbox = sandbox,
             Endpoint = endpoint,
         };
-        nsCreate.Config.Save();
-        nsCreate.Credentials.Set(accName,
+        ns.Config.Save();
+        ns.Credentials.Set(accountName,
             new AccountCredential { ApiUser = apiUser, ApiKey = apiKey, UserName = userName });
 
         var sandboxSuffix = sandbox ? ", sandbox" : "";
         Terminal.Diagnostic($"compte enregistré : {qualifiedName} ({ProviderLabel(providerEnum)}"
-            + sandboxSuffix + $", api-user : {apiUser}) [{nsCreate.Directory}]");
+            + sandboxSuffix + $", api-user : {apiUser}) [{ns.Directory}]");
         return ExitCodes.Success;
     }
 

@@ -50,7 +50,7 @@ public static class NamecheapDns
     /// Sépare un domaine au premier point (ex. <c>example.com</c> → <c>example</c> / <c>com</c>) ;
     /// ce sont les champs SLD/TLD de l'API (premier label / reste).
     /// </summary>
-    public static (string HostLabel, string Domain) SplitDomain(string domain)
+    public static (string Sld, string Tld) SplitDomain(string domain)
     {
         var dot = domain.IndexOf('.');
         if (dot <= 0 || dot == domain.Length - 1)

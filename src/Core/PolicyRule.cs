@@ -33,7 +33,7 @@ public sealed class PolicyRule
 
     public string OperationsKey() =>
         String.Join(",", Operations
-            .Select(effect => effect.ToLowerInvariant())
+            .Select(operation => operation.ToLowerInvariant())
             .Order(StringComparer.Ordinal));
 
     public string Display() => $"{Zone}  {String.Join(",", Operations)}  {Record}";
