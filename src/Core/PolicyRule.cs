@@ -18,9 +18,9 @@ public sealed class PolicyRule
         string zone,
         string operation,
         string record) =>
-        GlobMatcher.IsMatch(Zone,   zone)
-        && Operations.Any(op              => op == "*"                                                      || String.Equals(op, operation, StringComparison.OrdinalIgnoreCase))
-        && GlobMatcher.IsMatch(   Record,    record);
+        GlobMatcher.IsMatch(Zone, zone)
+        && Operations.Any(op => op == "*" || String.Equals(op, operation, StringComparison.OrdinalIgnoreCase))
+        && GlobMatcher.IsMatch(Record, record);
 
     /// <summary>
     /// Identité de doublon, sensible à la casse pour la zone et le
