@@ -63,9 +63,8 @@ public static class ConfigDirectory
         if (!string.IsNullOrWhiteSpace(overrideDirectory))
         {
             Source = ConfigRootSourceEnum.Override;
-            string dir = Path.GetFullPath(ExpandHome(overrideDirectory));
-            Root = dir;
-            return dir;
+            Root = Path.GetFullPath(ExpandHome(overrideDirectory));
+            return Root;
         }
 
         var fromEnvironment = Environment.GetEnvironmentVariable(EnvironmentVariable);
@@ -73,9 +72,8 @@ public static class ConfigDirectory
         if (!string.IsNullOrWhiteSpace(fromEnvironment))
         {
             Source = ConfigRootSourceEnum.Environment;
-            string dir = Path.GetFullPath(ExpandHome(fromEnvironment));
-            Root = dir;
-            return dir;
+            Root = Path.GetFullPath(ExpandHome(fromEnvironment));
+            return Root;
         }
 
         if (!Directory.Exists(LocalRoot) && Directory.Exists(HomeRoot))
@@ -86,15 +84,13 @@ public static class ConfigDirectory
              * LA VARIABLE D'ENVIRONNEMENT ET --config-dir CI-DESSUS L'EMPORTENT DÉJÀ SUR LES DEUX.
              */
             Source = ConfigRootSourceEnum.Home;
-            string dir = HomeRoot;
-            Root = dir;
-            return dir;
+            Root = HomeRoot;
+            return Root;
         }
 
         Source = ConfigRootSourceEnum.Local;
-        string localDir = LocalRoot;
-        Root = localDir;
-        return localDir;
+        Root = LocalRoot;
+        return Root;
     }
 
     /*****************************************************************************

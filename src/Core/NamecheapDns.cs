@@ -152,7 +152,7 @@ public static class NamecheapDns
         }
 
         using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-        using var request = new HttpRequestMessage(System.Net.Http.HttpMethod.Post, uri)
+        using var request = new HttpRequestMessage(HttpMethod.Post, uri)
         {
             Content = new FormUrlEncodedContent(parameters),
         };
