@@ -19,22 +19,22 @@ public static class RecordCommand
             throw new CliException(ExitCodes.UsageError, "sous-commande record manquante (list, add, update, delete).");
 
         var operation = DnsOperations.Normalize(args[0]);
-        var o = ParseOptions(operation, args.Skip(1).ToList());
+        var options = ParseOptions(operation, args.Skip(1).ToList());
 
         // Zone et espace de noms uniquement depuis la configuration locale (jamais depuis un fournisseur).
-        var (ns, localZone) = catalog.ResolveZone(o.Zone);
+        var (ns, localZone) = catalog.ResolveZone(options.Zone);
         var zone = ns.Qualify(localZone);
         var store = SessionStore.Load();
         var session = store.Resolve(sessionId, catalog.GlobalDefaults.SessionInactivityMinutes);
         var zoneConfig = ns.Zones[localZone];
         var account = ns.GetAccount(zoneConfig.Account, localZone);
         var timeout = TimeSpan.FromSeconds(
-            o.TimeoutSeconds ?? ns.Defaults.TimeoutSeconds);
+            options.TimeoutSeconds ?? ns.Defaults.TimeoutSeconds);
 
-        var target = operation == "list" ? "*" : $"{o.Type}:{o.Name}";
+        var target = operation == "list" ? "*" : $"{options.Type}:{options.Name}";
         var evaluation = PolicyEvaluator.Evaluate(ns.Policy, localZone, operation, target);
         var context = new OperationContext(
-            zone, zoneConfig, account, operation, target, evaluation, o.Once, o.Json, session, store);
+            zone, zoneConfig, account, operation, target, evaluation, options.Once, options.Json, session, store);
 
         if (evaluation.Decision == PolicyDecisionEnum.Deny)
         {
@@ -42,7 +42,7 @@ public static class RecordCommand
                 $"opération refusée par la politique (deny : {evaluation.MatchedRule.Display()}, espace {ns.Name}).");
             return Emit(context, ExitCodes.Denied, changed: false, records: null, recordCount: null, new List<ProviderCall>());
         }
-        if (evaluation.Decision == PolicyDecisionEnum.Unknown && !o.Once)
+        if (evaluation.Decision == PolicyDecisionEnum.Unknown && !options.Once)
         {
             ReportUnknown(zone, operation, target);
             return Emit(context, ExitCodes.ApprovalRequired, changed: false, records: null, recordCount: null, new List<ProviderCall>());
@@ -69,10 +69,10 @@ public static class RecordCommand
 
         return operation switch
         {
-            "list" => RunList(context, o, snapshot, calls, stopwatch),
-            "add" => RunAdd(context, o, snapshot, credential, timeout, calls, stopwatch),
-            "update" => RunUpdate(context, o, snapshot, credential, timeout, calls, stopwatch),
-            _ => RunDelete(context, o, snapshot, credential, timeout, calls, stopwatch),
+            "list" => RunList(context, options, snapshot, calls, stopwatch),
+            "add" => RunAdd(context, options, snapshot, credential, timeout, calls, stopwatch),
+            "update" => RunUpdate(context, options, snapshot, credential, timeout, calls, stopwatch),
+            _ => RunDelete(context, options, snapshot, credential, timeout, calls, stopwatch),
         };
     }
 
