@@ -14,5 +14,5 @@ public static class SecretMasker
     public static string MaskIn(string? text, AccountCredential credential) =>
         String.IsNullOrEmpty(credential?.ApiKey)
             ? text
-            : text.Replace(credential.ApiKey, Mask, StringComparison.Ordinal);
+            : text?.Replace(credential.ApiKey, Mask, StringComparison.Ordinal);
 }
